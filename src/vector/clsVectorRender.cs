@@ -51,7 +51,7 @@ namespace torveZa
         public clsVectorRender()
         {
             //Initialise class attributes
-            _sTemp = GetMyDocsFolder() + "\\daldarix\\temp\\vector";
+            _sTemp = Path.Combine(GetMyDocsFolder(), "daldarix", "temp", "vector");
             if (!isPC())
             {
                 _sTemp = "\\temp\\vector";
@@ -177,7 +177,7 @@ namespace torveZa
   
         private void LoadOverlayStyle()
         {
-            string sFile = GetMyDocsFolder() + @"\K-Matic\" + "K-Style.txt";
+            string sFile = Path.Combine(GetMyDocsFolder(), "K-Matic", "K-Style.txt");
             if (System.IO.File.Exists(sFile) == false)
             {
                 return;
@@ -257,7 +257,7 @@ namespace torveZa
 
         string ExtractFromBAG(string sBAG, string sMMfile)
         {
-            string sNewFilePath = _sTemp + @"\" + System.IO.Path.GetFileNameWithoutExtension(sBAG) + "+" + sMMfile;
+            string sNewFilePath = Path.Combine(_sTemp, System.IO.Path.GetFileNameWithoutExtension(sBAG) + "+" + sMMfile);
             if (!IsPathInsideFolder(_sTemp, sNewFilePath))
                 return "";
             if (System.IO.File.Exists(sNewFilePath))
@@ -306,7 +306,7 @@ namespace torveZa
             {
                 //We havn't got a bag so use plain old vanilla M files
 
-                string sMfilePath = System.IO.Path.GetDirectoryName(sBAG) + @"\" + sMMfile;
+                string sMfilePath = Path.Combine(System.IO.Path.GetDirectoryName(sBAG), sMMfile);
                 if (System.IO.File.Exists(sMfilePath))
                 {
                     System.IO.File.Copy(sMfilePath, sNewFilePath);
@@ -1028,7 +1028,7 @@ namespace torveZa
                                 {
 
                                     //we need to draw a new group file
-                                    string sPath = System.IO.Path.GetDirectoryName(sGRP) + "\\" + mapGrp.sName.Replace(".GRP", "") + "\\" + mapGrp.sName;
+                                    string sPath = Path.Combine(System.IO.Path.GetDirectoryName(sGRP), mapGrp.sName.Replace(".GRP", ""), mapGrp.sName);
 
                                     DrawVectorOverlay(bmp, sPath, dX, dY, dScale,false);
 
