@@ -165,7 +165,7 @@ namespace torveZa
                     return Color.FromArgb(32, 32, 32);
                   
                 case 13:  //light blue                   
-                    return Color.FromArgb(0x80ff);
+                    return Color.FromArgb(0, 0x80, 0xff);
 
                 case 14:            //medium grey
                     return Color.FromArgb(128, 128, 128);
@@ -596,6 +596,7 @@ namespace torveZa
                     {
                         if (iNodesInPts > 1)
                         {
+                            Array.Resize(ref ptArray, iNodesInPts);
                             g.FillPolygon(myBrush, ptArray);
                             if (bSurpressArcs == false)
                                 g.DrawLines(myPen, ptArray);
