@@ -129,11 +129,11 @@ namespace torveZa.Tests
         }
 
         [Fact]
-        public void LooseTilesAndNestedGroup_AreDrawn()
+        public void LooseTilesAndNestedGroup_AreDrawn_MissingTileSkipped()
         {
             string sGRP = Path.Combine(_dir, _name + ".GRP");
             string sNested = _name + "N";
-            WriteGroup(sGRP, "1L.PMM", sNested + ".GRP");
+            WriteGroup(sGRP, "2L.PMM", "1L.PMM", sNested + ".GRP");
             File.WriteAllBytes(Path.Combine(_dir, "1L.PMM"), Tile(Line(1, 1, 0, 0, 80, 100, 80)));
             string sNestedDir = Directory.CreateDirectory(Path.Combine(_dir, sNested)).FullName;
             WriteGroup(Path.Combine(sNestedDir, sNested + ".GRP"), "1L.PMM");

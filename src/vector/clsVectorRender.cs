@@ -312,6 +312,8 @@ namespace torveZa
                     System.IO.File.Copy(sMfilePath, sNewFilePath);
 
                 }
+                else
+                    return "";
             }
             return sNewFilePath;
 
