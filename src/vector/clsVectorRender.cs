@@ -66,10 +66,7 @@ namespace torveZa
 
         private bool isPC()
         {
-            OperatingSystem os = Environment.OSVersion;
-            PlatformID pid = os.Platform;
-
-            switch (pid)
+            switch (Environment.OSVersion.Platform)
             {
                 case PlatformID.WinCE:
                    return false;
@@ -83,9 +80,7 @@ namespace torveZa
             string sMyFiles = "";
             try
                 {
-                Environment.SpecialFolder specialFolder = new Environment.SpecialFolder();
-                specialFolder = Environment.SpecialFolder.MyDocuments;
-                sMyFiles = Environment.GetFolderPath(specialFolder);
+                sMyFiles = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
 
                 }
             catch
@@ -192,8 +187,7 @@ namespace torveZa
                     string[] words = readLine.Split(',');
                     if (words.GetLength(0) > 3)
                     {
-                        Color cStyleColor;
-                        cStyleColor = Color.Red;
+                        Color cStyleColor = Color.Red;
                         int iFillType = Convert.ToInt32(words[1]);
                         int iwidth = Convert.ToInt32(words[2]);
                         int iSymType = Convert.ToInt32(words[3]);
@@ -242,11 +236,8 @@ namespace torveZa
         private void DrawGRPExtents(Graphics g, pmpGroup mapGrp)
         {
             Pen EdPen = new Pen(Color.Red);
-            Point ptMin = new Point();
-            ptMin = m2pix(mapGrp.dptMin);
-
-            Point ptMax = new Point();
-            ptMax = m2pix(mapGrp.dptMax);
+            Point ptMin = m2pix(mapGrp.dptMin);
+            Point ptMax = m2pix(mapGrp.dptMax);
 
             Rectangle myTile = new Rectangle(ptMin.X, ptMax.Y, ptMax.X - ptMin.X, ptMin.Y-ptMax.Y);
             g.DrawRectangle(EdPen, myTile);
@@ -292,8 +283,7 @@ namespace torveZa
                 //where it is in the file so jump to it and write it to a new temp file
 
                 binCrossRef.BaseStream.Seek(BAGhit.fStart, SeekOrigin.Begin);
-                byte[] readBytes;
-                readBytes = binCrossRef.ReadBytes(BAGhit.fLen);
+                byte[] readBytes = binCrossRef.ReadBytes(BAGhit.fLen);
 
                 FileStream fsNext = new FileStream(sNewFilePath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite);
                 BinaryWriter binNew = new BinaryWriter(fsNext);
@@ -351,7 +341,7 @@ namespace torveZa
                 bYLt = true;
             else  if (pixArray[0].Y > _winPixSize.Y)
                 bYGt = true;
-            else bYon = true; ;
+            else bYon = true;
 
             if ((bXon == true) && (bYon == true))
                 return true;
@@ -390,8 +380,7 @@ namespace torveZa
 
         private void ApplyOSstyleBrush(mmEntityHeader mmHead, ref SolidBrush svBrush, ref bool bSurplessPoly)
         {
-            Color cStyle;
-            cStyle = new Color();
+            Color cStyle = new Color();
 
                 switch (mmHead.inxFeatureCode)
                 {
@@ -559,8 +548,8 @@ namespace torveZa
 
                                         for (int k = 1; k < iNumNodesInArc; k++)
                                         {
-                                            double dMPointX = (double)binMapArcs.ReadInt16();
-                                            double dMPointY = (double)binMapArcs.ReadInt16();
+                                            double dMPointX = binMapArcs.ReadInt16();
+                                            double dMPointY = binMapArcs.ReadInt16();
                                             dPt.dX = dPt.dX + dMPointX / 100;
                                             dPt.dY = dPt.dY + dMPointY / 100;
                                             ptArray[iNodesInPts + k] = m2pix(dPt);
@@ -672,7 +661,7 @@ namespace torveZa
         {
 
             //we need to colour these in as well
-            bool bMini = false; ;
+            bool bMini = false;
             if (iSymbolNum == 1)
             {
                
@@ -775,8 +764,8 @@ namespace torveZa
 
                         for (Int16 i = 1; i < iNumNodesInArc; i++)
                         {
-                            double dMPointX = (double)binMap.ReadInt16();
-                            double dMPointY = (double)binMap.ReadInt16();
+                            double dMPointX = binMap.ReadInt16();
+                            double dMPointY = binMap.ReadInt16();
                             dPt.dX = dPt.dX + dMPointX / 100;
                             dPt.dY = dPt.dY + dMPointY / 100;
                             ptArray[i] = m2pix(dPt);
